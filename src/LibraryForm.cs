@@ -191,8 +191,8 @@ namespace IxdaLio
             LoadCategories();
             Fill();
 
-            // 后台核对“已安装”状态
-            ThreadPool.QueueUserWorkItem(delegate
+            // 后台核对“已安装”状态；窗口句柄建好（Load）后才开始，BeginInvoke 才能送达
+            Load += (s, e) => ThreadPool.QueueUserWorkItem(delegate
             {
                 HashSet<string> names;
                 // A failed registry read yields an empty set, so nothing shows as installed rather
