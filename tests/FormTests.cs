@@ -1,0 +1,103 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows.Forms;
+using Microsoft.Win32;
+using Xunit;
+
+namespace IxdaLio.Tests
+{
+    [Collection("agent")]
+    public class FormTests
+    {
+        static IEnumerable<Control> All(Control c)
+        {
+            foreach (Control x in c.Controls)
+            {
+                yield return x;
+                foreach (var y in All(x)) yield return y;
+            }
+        }
+
+        [Fact]
+        public void MainFormBindShowsARowPerQueuedItem()
+        {
+            var engine = new Engine { Demo = true };
+            using (var form = new MainForm(engine, new Catalog()))
+            {
+                engine.Enqueue(new List<CatalogItem> { new CatalogItem { id = "a", name = "Alpha" }, new CatalogItem { id = "b", name = "Beta" } });
+                form.Bind();
+                engine.Cancel();
+                var list = All(form).OfType<FlowLayoutPanel>().Single();
+                Assert.Equal(2, list.Controls.Count);
+                Assert.Contains(All(list), c => c.Text == "Beta");
+            }
+        }
+
+        static bool Confirm(System.Action<ConfirmForm> act)
+        {
+            using (var dlg = new ConfirmForm(new List<CatalogItem> { new CatalogItem { id = "a", name = "Alpha" } }, true))
+            {
+                dlg.Shown += delegate { act(dlg); };
+                dlg.ShowDialog();
+                return dlg.Accepted;
+            }
+        }
+
+        static Button ButtonOf(Form f, string text)
+        {
+            return All(f).OfType<Button>().Single(b => b.Text == text);
+        }
+
+        [Fact]
+        public void ConfirmIsAcceptedOnlyThroughItsOkButton()
+        {
+            Assert.True(Confirm(d => ButtonOf(d, "开始安装").PerformClick()));
+            Assert.False(Confirm(d => ButtonOf(d, "取消").PerformClick()));
+            Assert.False(Confirm(d => d.Close()));
+        }
+    
+        [Fact]
+        public void LibraryMarksInstalledItemsAndSearches()
+        {
+            string name = "IxdaLio Test " + Guid.NewGuid().ToString("N");
+            string key = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + name;
+            using (var k = Registry.CurrentUser.CreateSubKey(key)) k.SetValue("DisplayName", name);
+            try
+            {
+                var cat = new Catalog();
+                cat.Merge(new List<CatalogItem>
+                {
+                    new CatalogItem { id = "have", name = "Have", url = "https://a.example/h.exe", match = name },
+                    new CatalogItem { id = "page", name = "Page", page = "https://a.example/" },
+                });
+                RegistryUtil.InstalledNames(); // warm, so the form's own scan finishes at once
+                string status = null;
+                int found = -1;
+                using (var lib = new LibraryForm(cat, new AgentConfig(), null))
+                {
+                    var lv = All(lib).OfType<ListView>().Single();
+                    var timer = new Timer { Interval = 100 };
+                    int ticks = 0;
+                    timer.Tick += delegate
+                    {
+                        status = lv.Items[0].SubItems[2].Text;
+                        if (status != "已安装" && ++ticks < 50) return;
+                        timer.Stop();
+                        All(lib).OfType<TextBox>().Single().Text = "pag";
+                        found = lv.Items.Count;
+                        lib.Close();
+                    };
+                    lib.Shown += delegate { timer.Start(); };
+                    lib.ShowDialog();
+                }
+                Assert.Equal("已安装", status);
+                Assert.Equal(1, found);
+            }
+            finally
+            {
+                Registry.CurrentUser.DeleteSubKeyTree(key, false);
+            }
+        }
+    }
+}
