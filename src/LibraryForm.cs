@@ -69,6 +69,7 @@ namespace IxdaLio
             Panel bar = new Panel();
             bar.Dock = DockStyle.Top;
             bar.Height = 54;
+            bar.Width = ClientSize.Width; // 先定宽，右锚定的 _tip 才按窗口宽度排布
             bar.BackColor = Color.FromArgb(247, 249, 252);
             Label lq = new Label();
             lq.Text = "搜索";

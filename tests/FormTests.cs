@@ -74,6 +74,7 @@ namespace IxdaLio.Tests
                 RegistryUtil.InstalledNames(); // warm, so the form's own scan finishes at once
                 string status = null;
                 int found = -1;
+                bool tipInside = false;
                 using (var lib = new LibraryForm(cat, new AgentConfig(), null))
                 {
                     var lv = All(lib).OfType<ListView>().Single();
@@ -86,6 +87,8 @@ namespace IxdaLio.Tests
                         timer.Stop();
                         All(lib).OfType<TextBox>().Single().Text = "pag";
                         found = lv.Items.Count;
+                        var tip = All(lib).OfType<Label>().Single(l => l.TextAlign == System.Drawing.ContentAlignment.MiddleRight);
+                        tipInside = tip.Right <= tip.Parent.ClientSize.Width; // where 「刷新目录」 reports
                         lib.Close();
                     };
                     lib.Shown += delegate { timer.Start(); };
@@ -93,6 +96,7 @@ namespace IxdaLio.Tests
                 }
                 Assert.Equal("已安装", status);
                 Assert.Equal(1, found);
+                Assert.True(tipInside);
             }
             finally
             {
