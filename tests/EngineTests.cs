@@ -11,7 +11,6 @@ namespace IxdaLio.Tests
     [Collection("agent")]
     public class EngineTests
     {
-        const string Uninstall = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\";
         readonly StubServer _stub;
         public EngineTests(StubServer stub) { _stub = stub; }
 
@@ -70,7 +69,7 @@ namespace IxdaLio.Tests
             }
             finally
             {
-                Registry.CurrentUser.DeleteSubKeyTree(Uninstall + name, false);
+                Registry.CurrentUser.DeleteSubKeyTree(StubServer.Uninstall + name, false);
             }
         }
     }

@@ -15,6 +15,7 @@ namespace IxdaLio.Tests
     public class StubServer : IDisposable
     {
         public const string Key = "test-key";
+        public const string Uninstall = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\";
         public static readonly string Dir = AppDomain.CurrentDomain.BaseDirectory;
         public readonly string Host;
         readonly Process _proc;
@@ -22,8 +23,9 @@ namespace IxdaLio.Tests
         public StubServer()
         {
             FreshDataDir();
-            Host = "http://127.0.0.1:" + FreePort();
-            _proc = Process.Start(new ProcessStartInfo(Path.Combine(Dir, "CatalogStub.exe"), Host.Substring(17) + " " + Key)
+            int port = FreePort();
+            Host = "http://127.0.0.1:" + port;
+            _proc = Process.Start(new ProcessStartInfo(Path.Combine(Dir, "CatalogStub.exe"), port + " " + Key)
             { UseShellExecute = false, RedirectStandardOutput = true });
             _proc.StandardOutput.ReadLine(); // printed once it listens
         }

@@ -61,7 +61,7 @@ namespace IxdaLio.Tests
         public void LibraryMarksInstalledItemsAndSearches()
         {
             string name = "IxdaLio Test " + Guid.NewGuid().ToString("N");
-            string key = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + name;
+            string key = StubServer.Uninstall + name;
             using (var k = Registry.CurrentUser.CreateSubKey(key)) k.SetValue("DisplayName", name);
             try
             {
