@@ -341,7 +341,7 @@ namespace IxdaLio
             }
             if (req.Path == "/api/state") { res.Json(StateJson()); return; }
             if (req.Path == "/api/cancel" && req.Method == "POST") { _engine.Cancel(); res.Json("{\"ok\":true}"); return; }
-            if (req.Path == "/api/show" && req.Method == "POST") { ShowForm(); res.Json("{\"ok\":true}"); return; }
+            if (req.Path == "/api/show" && req.Method == "POST") { try { _form.BeginInvoke((MethodInvoker)delegate { ShowForm(); }); } catch { } res.Json("{\"ok\":true}"); return; }
             res.Status = 404; res.Json("{\"ok\":false,\"error\":\"not found\"}");
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading;
@@ -40,6 +41,7 @@ namespace IxdaLio.Tests
         {
             var req = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + _port + path);
             req.Method = method;
+            req.Timeout = 10000;
             if (body != null)
             {
                 var b = Encoding.UTF8.GetBytes(body);
@@ -112,7 +114,10 @@ namespace IxdaLio.Tests
         public void ShowOptionsAndUnknownPaths()
         {
             StartAgent();
+            var form = Application.OpenForms.OfType<MainForm>().Single();
+            form.Invoke((MethodInvoker)form.Hide); // 「隐藏到托盘」
             Assert.Equal(true, Call("POST", "/api/show", "")["ok"]);
+            Assert.True((bool)form.Invoke((Func<bool>)(() => form.Visible)));
             Assert.Equal(true, Call("OPTIONS", "/api/queue", null)["ok"]);
             Assert.Equal("not found", Call("GET", "/api/nothing", null, 404)["error"]);
             Assert.Equal("not found", Call("GET", "/api/cancel", null, 404)["error"]);
