@@ -414,14 +414,7 @@ namespace IxdaLio
             CatalogItem it = _lv.SelectedItems[0].Tag as CatalogItem;
             if (it == null) return;
             // 可安装的双击切换勾选；没有直链的软件才打开官网页面
-            if (!string.IsNullOrEmpty(it.url))
-            {
-                // Changing Checked here raises ItemChecked with _filling false, so OnCheck updates
-                // _checked.
-                if (_lv.SelectedItems[0].Checked) _lv.SelectedItems[0].Checked = false;
-                else _lv.SelectedItems[0].Checked = true;
-                return;
-            }
+            if (!string.IsNullOrEmpty(it.url)) return;
             string u = it.page;
             if (string.IsNullOrEmpty(u)) u = "https://install.example/";
             Uri uri;

@@ -58,6 +58,32 @@ namespace IxdaLio.Tests
         }
     
         [Fact]
+        public void LibraryDoubleClickTicksAndUnticksAnInstallableRow()
+        {
+            var cat = new Catalog();
+            cat.Merge(new List<CatalogItem> { new CatalogItem { id = "7zip", name = "7-Zip", url = "https://a.example/7z.exe" } });
+            var seen = new List<string>();
+            using (var lib = new LibraryForm(cat, new AgentConfig(), null))
+            {
+                var lv = All(lib).OfType<ListView>().Single();
+                var install = All(lib).OfType<Button>().Single(b => b.Text.StartsWith("安装选中"));
+                var timer = new Timer { Interval = 800 };
+                timer.Tick += delegate
+                {
+                    if (seen.Count < 3) seen.Add(lv.Items[0].Checked + " " + install.Enabled);
+                    if (seen.Count == 3) { timer.Stop(); lib.Close(); return; }
+                    // A real double-click through X (Xvfb), so the ListView's own handling takes part.
+                    var r = lv.Items[0].Bounds;
+                    var p = lv.PointToScreen(new System.Drawing.Point(r.X + 60, r.Y + r.Height / 2));
+                    System.Diagnostics.Process.Start("xdotool", "mousemove " + p.X + " " + p.Y + " click --repeat 2 --delay 80 1").WaitForExit();
+                };
+                lib.Shown += delegate { timer.Start(); };
+                lib.ShowDialog();
+            }
+            Assert.Equal(new[] { "False False", "True True", "False False" }, seen);
+        }
+
+        [Fact]
         public void LibraryMarksInstalledItemsAndSearches()
         {
             string name = "IxdaLio Test " + Guid.NewGuid().ToString("N");
