@@ -70,7 +70,7 @@ namespace IxdaLio.Tests
                 var timer = new Timer { Interval = 800 };
                 timer.Tick += delegate
                 {
-                    if (seen.Count < 3) seen.Add(lv.Items[0].Checked + " " + install.Enabled);
+                    seen.Add(lv.Items[0].Checked + " " + install.Enabled);
                     if (seen.Count == 3) { timer.Stop(); lib.Close(); return; }
                     // A real double-click through X (Xvfb), so the ListView's own handling takes part.
                     var r = lv.Items[0].Bounds;
