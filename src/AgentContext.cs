@@ -509,6 +509,11 @@ namespace IxdaLio
                 {
                     ProcessOne(it);
                 }
+                catch (OperationCanceledException)
+                {
+                    it.Status = ItemStatus.Cancelled; it.Text = "已取消"; it.Percent = 0;
+                    try { File.Delete(it.File); } catch { }
+                }
                 catch (Exception e)
                 {
                     it.Status = ItemStatus.Failed; it.Text = "失败"; it.Error = e.Message;
@@ -609,7 +614,7 @@ namespace IxdaLio
                 DateTime lastUi = DateTime.MinValue;
                 while ((n = stream.Read(buf, 0, buf.Length)) > 0)
                 {
-                    if (CancelRequested) throw new Exception("已取消");
+                    if (CancelRequested) throw new OperationCanceledException("已取消");
                     fs.Write(buf, 0, n);
                     sha.TransformBlock(buf, 0, n, null, 0);
                     done += n;

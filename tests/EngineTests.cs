@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Threading;
 using Microsoft.Win32;
@@ -40,6 +42,30 @@ namespace IxdaLio.Tests
             var items = Wait(engine);
             Assert.Equal(ItemStatus.Cancelled, items[0].Status);
             Assert.Equal(ItemStatus.Cancelled, items[1].Status);
+        }
+
+        [Fact]
+        public void CancelDuringADownloadDropsThePartialFile()
+        {
+            StubServer.FreshDataDir();
+            var server = new TcpListener(IPAddress.Loopback, 0);
+            server.Start();
+            var engine = new Engine();
+            engine.Enqueue(new List<CatalogItem> { new CatalogItem { id = "slow", url = "http://127.0.0.1:" + ((IPEndPoint)server.LocalEndpoint).Port + "/slow.exe" } });
+            using (var c = server.AcceptTcpClient())
+            using (var s = c.GetStream())
+            {
+                var head = System.Text.Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 100000\r\n\r\n");
+                s.Write(head, 0, head.Length);
+                s.Write(new byte[10000], 0, 10000);
+                for (int i = 0; i < 100 && engine.Snapshot()[0].Percent == 0; i++) Thread.Sleep(100);
+                engine.Cancel();
+                s.Write(new byte[10000], 0, 10000); // the next chunk finds the cancel
+                var it = Wait(engine)[0];
+                Assert.Equal(ItemStatus.Cancelled, it.Status);
+                Assert.False(File.Exists(it.File));
+            }
+            server.Stop();
         }
 
         [Fact]
