@@ -297,6 +297,7 @@ namespace IxdaLio
                 res.Json(sb.ToString());
                 return;
             }
+            if (req.Method == "POST" && (req.Path == "/api/queue" || req.Path == "/api/cancel") && !FromVendorPage(req)) { res.Status = 403; res.Json("{\"ok\":false,\"error\":\"请求来源不被允许\"}"); return; }
             if (req.Path == "/api/queue" && req.Method == "POST")
             {
                 int unknown;
@@ -343,6 +344,18 @@ namespace IxdaLio
             if (req.Path == "/api/cancel" && req.Method == "POST") { _engine.Cancel(); res.Json("{\"ok\":true}"); return; }
             if (req.Path == "/api/show" && req.Method == "POST") { try { _form.BeginInvoke((MethodInvoker)delegate { ShowForm(); }); } catch { } res.Json("{\"ok\":true}"); return; }
             res.Status = 404; res.Json("{\"ok\":false,\"error\":\"not found\"}");
+        }
+
+        /// <summary>
+        /// A browser sends the page's Origin; only the vendor's site, the catalog service's origin,
+        /// may queue or cancel. A request without one comes from no web page.
+        /// </summary>
+        bool FromVendorPage(HttpReq req)
+        {
+            string origin;
+            if (!req.Headers.TryGetValue("Origin", out origin)) return true;
+            try { return string.Equals(origin, new Uri(_cfg.CatalogUrl).GetLeftPart(UriPartial.Authority), StringComparison.OrdinalIgnoreCase); }
+            catch { return false; }
         }
 
         List<string> ExtractIds(string body, out int unknown)

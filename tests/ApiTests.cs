@@ -16,8 +16,10 @@ namespace IxdaLio.Tests
     public class ApiTests
     {
         static int _port;
+        // The vendor's site: its catalog service is named but not running (the port is closed).
+        static readonly string Vendor = "http://127.0.0.1:" + StubServer.FreePort();
 
-        // The agent as Program.Main starts it with --demo --yes, on a free port, with no catalog service.
+        // The agent as Program.Main starts it with --demo --yes, on a free port.
         static void StartAgent()
         {
             if (_port != 0) return;
@@ -26,7 +28,7 @@ namespace IxdaLio.Tests
             var started = new ManualResetEvent(false);
             var t = new Thread(() =>
             {
-                var ctx = new AgentContext(true, port, true, new AgentConfig { CatalogUrl = "" });
+                var ctx = new AgentContext(true, port, true, new AgentConfig { CatalogUrl = Vendor + "/api/api.php?action=agent-catalog" });
                 started.Set();
                 Application.Run(ctx);
             });
@@ -37,10 +39,11 @@ namespace IxdaLio.Tests
             _port = AgentContext.Port;
         }
 
-        static Dictionary<string, object> Call(string method, string path, string body, int status = 200)
+        static Dictionary<string, object> Call(string method, string path, string body, int status = 200, string origin = null)
         {
             var req = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + _port + path);
             req.Method = method;
+            if (origin != null) req.Headers["Origin"] = origin;
             req.Timeout = 10000;
             if (body != null)
             {
@@ -94,8 +97,9 @@ namespace IxdaLio.Tests
             StartAgent();
             Assert.Equal(false, Call("POST", "/api/queue", "{\"items\":[\"no-such-app\"]}", 400)["ok"]);
             Assert.Equal(false, Call("POST", "/api/queue", "{\"items\":[\"wps\"]}", 409)["ok"]);
+            Assert.Equal(false, Call("POST", "/api/queue", "{\"items\":[\"7zip\"]}", 403, "http://other.example")["ok"]);
 
-            var q = Call("POST", "/api/queue", "{\"items\":[\"7zip\",\"wps\"],\"source\":\"web\"}");
+            var q = Call("POST", "/api/queue", "{\"items\":[\"7zip\",\"wps\"],\"source\":\"web\"}", 200, Vendor);
             Assert.Equal(true, q["ok"]);
             Assert.Equal(2, q["queued"]);
             Assert.Equal(false, Call("POST", "/api/queue", "{\"items\":[\"vlc\"]}")["ok"]); // busy
@@ -104,7 +108,8 @@ namespace IxdaLio.Tests
             Assert.Equal("done", Status(items[1])); // demo mode simulates even a page-only item
 
             Call("POST", "/api/queue", "{\"items\":[\"7zip\",\"vlc\"]}");
-            Assert.Equal(true, Call("POST", "/api/cancel", "")["ok"]);
+            Assert.Equal(false, Call("POST", "/api/cancel", "", 403, "http://other.example")["ok"]);
+            Assert.Equal(true, Call("POST", "/api/cancel", "", 200, Vendor)["ok"]);
             items = WaitIdle();
             Assert.Equal("cancelled", Status(items[0]));
             Assert.Equal("cancelled", Status(items[1]));
