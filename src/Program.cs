@@ -123,7 +123,7 @@ namespace IxdaLio
             Controls.Add(head);
 
             var timer = new System.Windows.Forms.Timer() { Interval = 500 };
-            timer.Tick += delegate { Refresh2(); };
+            timer.Tick += delegate { RefreshRows(); };
             timer.Start();
         }
 
@@ -155,16 +155,16 @@ namespace IxdaLio
                 _rows[it.Id] = new Label[] { state, name };
                 box.Tag = bar;
             }
-            Refresh2();
+            RefreshRows();
         }
 
         public void RefreshProgress() {
             var items = _engine.Snapshot();
             if (items.Count != _list.Controls.Count) { Bind(); return; }
-            Refresh2();
+            RefreshRows();
         }
 
-        private void Refresh2()
+        private void RefreshRows()
         {
             var items = _engine.Snapshot();
             if (items.Count == 0) return;
