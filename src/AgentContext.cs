@@ -362,11 +362,10 @@ namespace IxdaLio
                         int n = stream.Read(buf, 0, buf.Length);
                         if (n <= 0) return;
                         ms.Write(buf, 0, n);
-                        var all = ms.ToArray();
-                        headerEnd = IndexOf(all, new byte[] { 13, 10, 13, 10 });
+                        headerEnd = IndexOf(ms.ToArray(), new byte[] { 13, 10, 13, 10 });
                     }
-                    var all2 = ms.ToArray();
-                    string head = System.Text.Encoding.UTF8.GetString(all2, 0, headerEnd);
+                    var received = ms.ToArray();
+                    string head = System.Text.Encoding.UTF8.GetString(received, 0, headerEnd);
                     var lines = head.Split(new[] { "\r\n" }, StringSplitOptions.None);
                     var first = lines[0].Split(' ');
                     req.Method = first[0].ToUpperInvariant();
@@ -374,15 +373,15 @@ namespace IxdaLio
                     if (req.Path.Contains("?")) req.Path = req.Path.Substring(0, req.Path.IndexOf('?'));
                     for (int i = 1; i < lines.Length; i++)
                     {
-                        int c2 = lines[i].IndexOf(':');
-                        if (c2 > 0) req.Headers[lines[i].Substring(0, c2).Trim()] = lines[i].Substring(c2 + 1).Trim();
+                        int colon = lines[i].IndexOf(':');
+                        if (colon > 0) req.Headers[lines[i].Substring(0, colon).Trim()] = lines[i].Substring(colon + 1).Trim();
                     }
                     int bodyLen = 0;
                     if (req.Headers.ContainsKey("Content-Length")) int.TryParse(req.Headers["Content-Length"], out bodyLen);
                     // 已读部分的 body 估计
-                    int bodyStart = all2.Length - (headerEnd + 4);
+                    int bodyRead = received.Length - (headerEnd + 4);
                     var bodyBuf = new MemoryStream();
-                    if (bodyStart > 0) bodyBuf.Write(all2, headerEnd + 4, bodyStart);
+                    if (bodyRead > 0) bodyBuf.Write(received, headerEnd + 4, bodyRead);
                     while (bodyBuf.Length < bodyLen)
                     {
                         int n = stream.Read(buf, 0, Math.Min(buf.Length, (int)(bodyLen - bodyBuf.Length)));
