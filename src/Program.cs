@@ -222,7 +222,7 @@ namespace IxdaLio
             }
 
             _form = new MainForm(_engine, _catalog);
-            _form.OpenLibrary = new Action(ShowLibrary);
+            _form.OpenLibrary = ShowLibrary;
             _engine.Changed += delegate { try { _form.BeginInvoke((MethodInvoker)delegate { _form.RefreshProgress(); }); } catch { } };
 
             _tray = new NotifyIcon();
@@ -362,7 +362,7 @@ namespace IxdaLio
         {
             unknown = 0;
             var list = new List<string>();
-            foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(body, "\"([a-zA-Z0-9][a-zA-Z0-9\\-]{0,40})\""))
+            foreach (Match m in Regex.Matches(body, "\"([a-zA-Z0-9][a-zA-Z0-9\\-]{0,40})\""))
             {
                 var v = m.Groups[1].Value;
                 if (v == "items" || v == "plan" || v == "source" || v == "demo") continue;
